@@ -6,6 +6,8 @@ using Microsoft.DirectX.Direct3D;
 using Microsoft.Samples.DirectX.UtilityToolkit;
 
 using Font = Microsoft.DirectX.Direct3D.Font;
+using MessageBox = ShipHo.UI.MessageBox;
+using FileDialog = ShipHo.UI.FileDialog;
 using NativeMethods = Microsoft.Samples.DirectX.UtilityToolkit.NativeMethods;
 using ShipHo.Common;
 using System.Collections;

@@ -58,6 +58,17 @@ namespace ShipHo.Common
         }
         #endregion // Properties
 
+        #region Constructors
+        /// <summary>
+        /// Spray particles come in bursts every tenth of a second.
+        /// </summary>
+        public Bowspray() : base("bowspray.x")
+        {
+            this.rand = new Random();
+            this.particleInterval = 0.1f;
+        }
+        #endregion // Constructors
+
         #region Methods
 
         #region Helpers

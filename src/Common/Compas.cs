@@ -96,7 +96,7 @@ namespace ShipHo.Common
                 this.currentSpeed = (float)Math.Max(info.Camera.AttachedEntity.MeasuredSpeed, 0f) / (float)info.Camera.AttachedEntity.MaxSpeed;
                 this.speedArrowToUse = this.speedometerArrow;
 
-                if(info.Camera.AttachedEntity is ShipHo.Common.Ship)
+                if(info.Camera.AttachedEntity is global::ShipHo.Common.Ship)
                 {
                     Ship ship = (Ship)info.Camera.AttachedEntity;
                     if(ship.Sinking || ship.Sunk)
@@ -106,7 +106,7 @@ namespace ShipHo.Common
                         return;
                     }
 
-                    if(ship.Controller is ShipHo.Common.LocalHumanController)
+                    if(ship.Controller is global::ShipHo.Common.LocalHumanController)
                     {
                         if(((LocalHumanController)ship.Controller).SpeedLocked)
                         {

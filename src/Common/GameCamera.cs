@@ -261,9 +261,9 @@ namespace ShipHo.Common
                 noCam = false;
             }
             
-            if(me is ShipHo.Common.Ship)
+            if(me is global::ShipHo.Common.Ship)
             {
-                ShipHo.Common.Ship ship = me as ShipHo.Common.Ship;
+                global::ShipHo.Common.Ship ship = me as global::ShipHo.Common.Ship;
 
                 if (ship.Sinking || ship.Sunk)
                 {

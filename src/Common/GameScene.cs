@@ -1,7 +1,6 @@
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using ShipHo.Gameplay;
-using ShipHo.TitleScreen;
 using ShipHo.Util;
 
 namespace ShipHo.Common

@@ -13,7 +13,7 @@ namespace ShipHo.Common
 	{
 		#region Fields
 		/// <summary>
-		/// Never assigned here, so ActiveController stays null.
+		/// The controller created last; the network game hands it to the local player's ship.
 		/// </summary>
 		private static LocalHumanController activeController;
 
@@ -36,6 +36,17 @@ namespace ShipHo.Common
 		private Sound sailSound;
         private float soundUpdateInterval;
 		private double lastSoundUpdate;
+		#endregion
+		#region Constructors
+		public LocalHumanController(ICursorCallback cursorCallback)
+		{
+			this.cursorCallback = cursorCallback;
+			this.sensitivity = 10.0f;
+			this.maxAngle = (float) Math.PI / 4;
+			this.turnDeadzone = 0.1f;
+			this.soundUpdateInterval = 0.1f;
+			LocalHumanController.activeController = this;
+		}
 		#endregion
 		#region Properties
 		public static LocalHumanController ActiveController

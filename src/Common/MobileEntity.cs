@@ -31,6 +31,24 @@ namespace ShipHo.Common
 		private float updateTimer;
 		private float updateInterval;	// How often we want to update.
 		#endregion
+		#region Constructors
+		/// <summary>
+		/// Starts at rest, heading along +X like the models, with a 60 Hz movement step.
+		/// </summary>
+		public MobileEntity(string meshName) : base(meshName)
+		{
+			this.updateInterval = 0.01675f;
+			this.modelDirection = new Vector3(1, 0, 0);
+			this.currentDirection = this.modelDirection;
+			this.targetDirection = this.modelDirection;
+			this.maxSpeed = 100;
+			this.minSpeed = -20;
+			this.acceleration = 20;
+			this.deceleration = 20;
+			this.maxDirChange = new Vector3(2.5f, 2.5f, 2.5f);
+			this.dbgVertices = new Microsoft.DirectX.Direct3D.CustomVertex.PositionColored[4];
+		}
+		#endregion
 		#region Properties
 		public Vector3 CurrentDirection
 		{

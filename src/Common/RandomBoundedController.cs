@@ -56,6 +56,16 @@ namespace ShipHo.Common
 				return (float)random.NextDouble();
 			}
 		}
+
+		/// <summary>
+		/// Keeps entities within 150 units of the center across and 30 up or down.
+		/// </summary>
+		public RandomBoundedController()
+		{
+			random = new Random();
+			enabled = true;
+			maxDistances = new Vector3(150, 30, 150);
+		}
 		
 		/// <summary>
 		/// Y rotation should be accomplished via input for enemies.
@@ -79,8 +89,8 @@ namespace ShipHo.Common
 
 			//how far away from the center is this?
 			Vector3 centerDev = nextPosition - center;
-			// Normalize on a zero vector produces NaN when the next position sits exactly on the
-			// center; within the bounds that NaN is never read.
+			// Normalize on a zero vector gives a zero vector when the next position sits exactly on
+			// the center; within the bounds it is never read.
 			Vector3 normDev = Vector3.Normalize(centerDev);
 
 			Vector3 target = me.TargetDirection;

@@ -74,6 +74,11 @@ namespace ShipHo.Common
 		/// The alternative region to the mesh's polygon, if it basically exists.
 		/// </summary>
 		public Polygon hitRegion;
+
+		/// <summary>
+		/// Describes no mesh: no subsets, no radius and no hit region.
+		/// </summary>
+		public static readonly MeshDescription EmptyDescription = new MeshDescription(null, null, null, false, Vector3.Empty, 0f, false, null);
 	}
 	
 	/// <summary>

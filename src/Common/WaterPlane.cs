@@ -62,6 +62,9 @@ namespace ShipHo.Common {
 			get {
 				return position;
 			}
+			set {
+				position = value;
+			}
 		}
 
 		public WaterPlane()

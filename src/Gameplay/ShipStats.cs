@@ -63,8 +63,11 @@ namespace ShipHo.Gameplay
 
 		#region default
 
-		/// <summary>Gets the Ship Ho! default stats</summary>
-		public static ShipStats Default;
+		/// <summary>
+		/// Gets the Ship Ho! default stats: 5 hit points, torpedo range, the title scene's speed and
+		/// agility, and the submarine's dive speed.
+		/// </summary>
+		public static ShipStats Default = new ShipStats( 5, 1f, 1500f, 100f, new Vector3( 2.5f, 2.5f, 2.5f ), 20f, 20f, 1f, 4.875f );
 
 		#endregion
 	}

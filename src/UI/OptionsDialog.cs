@@ -5,10 +5,7 @@ using Microsoft.Samples.DirectX.UtilityToolkit;
 using Microsoft.DirectX.Direct3D;
 
 using ShipHo.Common;
-using ShipHo.Database;
 using ShipHo.Gameplay;
-using ShipHo.Gameplay.Maps;
-using ShipHo.Network.Common;
 using ShipHo.Util;
 
 namespace ShipHo.UI

@@ -6,10 +6,7 @@ using Microsoft.DirectX.Direct3D;
 using Microsoft.Samples.DirectX.UtilityToolkit;
 
 using ShipHo.Common;
-using ShipHo.Database;
 using ShipHo.Gameplay;
-using ShipHo.Gameplay.Maps;
-using ShipHo.Gameplay.Statistics;
 
 namespace ShipHo.UI
 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 
-using ShipHo.Gameplay.Maps;
 
 namespace ShipHo.Util
 {

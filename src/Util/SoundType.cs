@@ -1,0 +1,11 @@
+namespace ShipHo.Util
+{
+	/// <summary>
+	/// Ambient sounds play when added and may loop; random sounds replay at random periods.
+	/// </summary>
+	public enum SoundType
+	{
+		Ambient,
+		Random
+	}
+}
