@@ -890,8 +890,8 @@ namespace ShipHo
           }
           catch { }
         }
-        // An exit code of 0 is reported as 1. Any other exit code is passed through unchanged.
-        return (f.ExitCode == 0) ? 1 : f.ExitCode;
+        // The framework's exit code is passed through: 0 for a normal end.
+        return f.ExitCode;
       }
     }
 
