@@ -440,8 +440,7 @@ namespace ShipHo.NetPlay
 					continue;
 
 				NetworkPlayerController controller = GetController( playerID );
-				// Sends the stored Announce; the shown AddPlayer never sets it, so this is the
-				// struct's default value.
+				// Sends the announce AddPlayer stored when that player joined.
 				SendMessage( targetID, NetworkMessageType.PlayerAnnounce, controller.Announce );
 			}
 
@@ -484,6 +483,7 @@ namespace ShipHo.NetPlay
 
 			NetworkPlayerController controller = new NetworkPlayerController();
 			networkPlayerControllers.Add( playerID, controller );
+			controller.Announce = pa;
 			controller.NetworkPlayerShip = playerShip;
 			controller.SetMovementParameters( pa.InitialPosition, pa.InitialSpeed, pa.InitialDirection );
 
