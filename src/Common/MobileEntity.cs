@@ -33,11 +33,12 @@ namespace ShipHo.Common
 		#endregion
 		#region Constructors
 		/// <summary>
-		/// Starts at rest, heading along +X like the models, with a 60 Hz movement step.
+		/// Starts at rest, heading along +X like the models, with a movement step a little shorter
+		/// than a frame at 60 frames a second, so that each frame takes one step.
 		/// </summary>
 		public MobileEntity(string meshName) : base(meshName)
 		{
-			this.updateInterval = 0.01675f;
+			this.updateInterval = 0.016f;
 			this.modelDirection = new Vector3(1, 0, 0);
 			this.currentDirection = this.modelDirection;
 			this.targetDirection = this.modelDirection;
