@@ -1,0 +1,75 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Samples.DirectX.UtilityToolkit;
+using ShipHo.Gameplay;
+using ShipHo.Util;
+using Xunit;
+
+namespace ShipHo.Tests
+{
+    /// <summary>
+    /// Runs the game's own Main, with its window and frame loop, and clicks in its window.
+    /// </summary>
+    public class MainTests
+    {
+        private Form window;
+
+        private void Click(int x, int y)
+        {
+            MethodInfo wndProc = typeof(System.Windows.Forms.Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+            window.Invoke(new MethodInvoker(delegate
+            {
+                foreach (NativeMethods.WindowMessage msg in new NativeMethods.WindowMessage[] { NativeMethods.WindowMessage.LeftButtonDown, NativeMethods.WindowMessage.LeftButtonUp })
+                    wndProc.Invoke(window, new object[] { Message.Create(window.Handle, (int)msg, IntPtr.Zero, new IntPtr((y << 16) | x)) });
+            }));
+            Thread.Sleep(300);
+        }
+
+        // Jobs 1, 4 and 6: the game starts in the stored resolution and re-activates the stored
+        // profile; Quit asks first, No keeps playing, Yes ends the game with exit code 0 and saves
+        // the configuration.
+        [Fact]
+        public void QuitAsksThenEndsTheGameAndSavesTheConfiguration()
+        {
+            GameHarness.Isolate();
+            string name = GameHarness.NewProfileName();
+            Profile.Create(name, ShipType.PirateShip);
+            Configuration.Current.SetValue("ShipHo.Gameplay.Profile.ActiveProfileName", name);
+            Configuration.Current.SetValue("ShipHo.Display.Windowed", true);
+            Configuration.Current.SetValue("ShipHo.Display.Resolution", "800x600");
+            string configFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarlaDex/ShipHo/config.stuff");
+            File.Delete(configFile);
+
+            int exitCode = -1;
+            Thread game = new Thread(delegate() { exitCode = (int)typeof(ShipHo).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); });
+            game.SetApartmentState(ApartmentState.STA);
+            game.Start();
+            for (int i = 0; i < 100 && window == null; i++)
+            {
+                Thread.Sleep(100);
+                foreach (Form form in Application.OpenForms)
+                    if (form.Text.StartsWith("Ship Ho!  -"))
+                        window = form;
+            }
+            Thread.Sleep(6000);
+
+            Assert.Equal(new Size(800, 600), (Size)window.Invoke(new Func<Size>(() => window.ClientSize)));
+            Assert.Equal(name, Profile.CurrentProfile.Name);
+            int quitX = (800 - 550) / 6 * 5 + 4 * 110 + 55, quitY = 600 - 50;
+            Click(quitX, quitY);
+            Click(800 / 2 + 60, (600 - 150) / 2 + 120);
+            Assert.False(game.Join(1000));
+
+            Click(quitX, quitY);
+            Click(800 / 2 - 60, (600 - 150) / 2 + 120);
+            Assert.True(game.Join(10000));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("ShipHo.Display.Resolution\tstring\t800x600", File.ReadAllLines(configFile));
+            Assert.Contains("ShipHo.Gameplay.Profile.ActiveProfileName\tstring\t" + name, File.ReadAllLines(configFile));
+        }
+    }
+}
