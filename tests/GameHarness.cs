@@ -73,6 +73,7 @@ namespace ShipHo.Tests
             Framework.SetCallbackInterface(Game);
             Game.InitializeApplication();
             Framework.CreateWindow("Ship Ho! tests");
+            Framework.Window.KeyDown += Handler<KeyEventHandler>("OnKeyEvent");
             Framework.CreateDevice(0, true, Width, Height, Game);
         }
 
