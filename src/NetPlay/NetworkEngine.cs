@@ -18,7 +18,7 @@ namespace ShipHo.NetPlay
 
 		/// <summary>
 		/// One engine serves every network game; per-game state lives in the fields below and is
-		/// reset between sessions only in part.
+		/// reset when a session is hosted or joined.
 		/// </summary>
 		private static NetworkEngine defaultEngine = new NetworkEngine();
 		/// <summary>The default NetworkEngine instance</summary>
@@ -244,6 +244,12 @@ namespace ShipHo.NetPlay
 		{
 			this.disposed = false;
 			this.disposing = false;
+			// The players, ids and requests of an earlier session are forgotten.
+			this.isHost = host;
+			this.firstPlayer = true;
+			this.localPlayerID = -1;
+			this.shouldDispose = false;
+			this.networkPlayerControllers.Clear();
 			try
 			{
 				// Handlers are attached before Host or FindHosts so no early event is missed.
