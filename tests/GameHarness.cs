@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.DirectX.Direct3D;
@@ -26,6 +28,8 @@ namespace ShipHo.Tests
 
         private static bool isolated;
 
+        public static WebProxy NoServer;
+
         static GameHarness()
         {
             Isolate();
@@ -43,6 +47,13 @@ namespace ShipHo.Tests
             string config = Path.Combine(Path.GetTempPath(), "shipho-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(config);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            // The update check reaches no server unless a test starts one: it goes through a proxy
+            // on a closed port of this machine, as http_proxy would send it.
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            NoServer = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port);
+            closed.Stop();
+            WebRequest.DefaultWebProxy = NoServer;
             AppDomain.CurrentDomain.DomainUnload += delegate
             {
                 foreach (string file in Directory.GetFiles(Path.GetDirectoryName(ProfileFile("x")), TestProfilePrefix + "*.profile"))

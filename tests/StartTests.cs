@@ -135,6 +135,7 @@ namespace ShipHo.Tests
         {
             SoundMixer mixer = new SoundMixer();
             Sound gull = mixer.AddRandomSound("gull-low.wav", 5f, 10f);
+            gull.Audio.Stop();
 
             mixer.Update(new SceneInformation(new GameCamera(), 0.1f, 4.9));
             Assert.False(gull.Audio.Playing);

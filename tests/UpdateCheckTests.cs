@@ -14,12 +14,13 @@ namespace ShipHo.Tests
     {
         private static bool AsksAfterLoading(string latest, out GameHarness game)
         {
+            GameHarness.Isolate();
             using (UpdateServer server = new UpdateServer(latest, 0))
             {
                 server.Start();
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + server.Port);
                 game = new GameHarness().Started();
-                WebRequest.DefaultWebProxy = null;
+                WebRequest.DefaultWebProxy = GameHarness.NoServer;
                 return game.MessageBoxShows;
             }
         }
@@ -34,10 +35,8 @@ namespace ShipHo.Tests
                 same.Dispose();
             }
 
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
             using (GameHarness unreachable = new GameHarness().Started())
                 Assert.False(unreachable.MessageBoxShows);
-            WebRequest.DefaultWebProxy = null;
         }
 
         // No keeps playing; Yes ends the game and starts the updater.
@@ -59,7 +58,7 @@ namespace ShipHo.Tests
                     server.Start();
                     WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + server.Port);
                     new Util.UpdateCheck(game.Game).CheckForUpdate();
-                    WebRequest.DefaultWebProxy = null;
+                    WebRequest.DefaultWebProxy = GameHarness.NoServer;
                 }
                 game.Answer(true);
                 Assert.True(game.Get<UI.MainMenuDialog>("mainMenu").ShouldExitApplication);
