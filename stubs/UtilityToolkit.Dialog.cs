@@ -71,44 +71,38 @@ namespace Microsoft.Samples.DirectX.UtilityToolkit
         // The hotkey is accepted for the game's calls but not acted on.
         public Button AddButton(int id, string text, int x, int y, int width, int height, System.Windows.Forms.Keys hotkey, bool isDefault)
         {
-            Button button = new Button(id, text, x, y, width, height, isDefault);
-            controls.Add(button);
-            return button;
+            return Add(new Button(id, text, x, y, width, height, isDefault));
         }
 
         public StaticText AddStatic(int id, string text, int x, int y, int width, int height)
         {
-            StaticText label = new StaticText(text, x, y, width, height);
-            controls.Add(label);
-            return label;
+            return Add(new StaticText(text, x, y, width, height));
         }
 
         public EditBox AddEditBox(int id, string text, int x, int y, int width, int height)
         {
-            EditBox box = new EditBox(text, x, y, width, height);
-            controls.Add(box);
-            return box;
+            return Add(new EditBox(text, x, y, width, height));
         }
 
         public ComboBox AddComboBox(int id, int x, int y, int width, int height)
         {
-            ComboBox box = new ComboBox(x, y, width, height);
-            controls.Add(box);
-            return box;
+            return Add(new ComboBox(x, y, width, height));
         }
 
         public Checkbox AddCheckBox(int id, string text, int x, int y, int width, int height, bool isChecked)
         {
-            Checkbox box = new Checkbox(text, x, y, width, height, isChecked);
-            controls.Add(box);
-            return box;
+            return Add(new Checkbox(text, x, y, width, height, isChecked));
         }
 
         public ListBox AddListBox(int id, int x, int y, int width, int height)
         {
-            ListBox box = new ListBox(x, y, width, height);
-            controls.Add(box);
-            return box;
+            return Add(new ListBox(x, y, width, height));
+        }
+
+        private T Add<T>(T control) where T : Control
+        {
+            controls.Add(control);
+            return control;
         }
 
         public virtual void OnRender(float elapsedTime)
