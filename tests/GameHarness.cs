@@ -49,10 +49,7 @@ namespace ShipHo.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             // The update check reaches no server unless a test starts one: it goes through a proxy
             // on a closed port of this machine, as http_proxy would send it.
-            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            NoServer = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port);
-            closed.Stop();
+            NoServer = new WebProxy("http://127.0.0.1:" + FreePort());
             WebRequest.DefaultWebProxy = NoServer;
             AppDomain.CurrentDomain.DomainUnload += delegate
             {
@@ -93,10 +90,26 @@ namespace ShipHo.Tests
             return Delegate.CreateDelegate(typeof(T), Game, method) as T;
         }
 
+        /// <summary>A port of this machine's loopback that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         /// <summary>Reads a private field of the game, such as its scene.</summary>
         public T Get<T>(string field)
         {
-            return (T)typeof(ShipHo).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game);
+            return Field<T>(Game, field);
+        }
+
+        /// <summary>Reads a private field of one of the game's objects.</summary>
+        public static T Field<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         /// <summary>Runs frames at 60 a second for the given time.</summary>

@@ -20,7 +20,7 @@ namespace ShipHo.Tests
 
         private string MessageText
         {
-            get { return (string)typeof(UI.MessageBox).GetField("text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(h.Get<UI.MessageBox>("messageBox")); }
+            get { return GameHarness.Field<string>(h.Get<UI.MessageBox>("messageBox"), "text"); }
         }
 
         /// <summary>Change profile, Create new, the name typed in, the ship type picked, Create profile.</summary>
@@ -105,7 +105,7 @@ namespace ShipHo.Tests
 
         private T OptionsControl<T>(string field)
         {
-            return (T)typeof(OptionsDialog).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(h.Get<OptionsDialog>("optionsDialog"));
+            return GameHarness.Field<T>(h.Get<OptionsDialog>("optionsDialog"), field);
         }
 
         // Job 4: OK stores the video page and notes the display mode change; Cancel keeps the old

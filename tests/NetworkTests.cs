@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.Samples.DirectX.UtilityToolkit;
@@ -34,11 +32,7 @@ namespace ShipHo.Tests
 
             public TwoGames()
             {
-                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                Environment.SetEnvironmentVariable("SHIPHO_DIRECTPLAY_PORT", port.ToString());
+                Environment.SetEnvironmentVariable("SHIPHO_DIRECTPLAY_PORT", GameHarness.FreePort().ToString());
 
                 Profile.CurrentProfile = profile;
 

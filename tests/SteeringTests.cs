@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.DirectX;
@@ -41,10 +39,7 @@ namespace ShipHo.Tests
         [Fact]
         public void HostedGameIsSteeredByMouseAndKeysAndEndsOnChangeProfile()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Environment.SetEnvironmentVariable("SHIPHO_DIRECTPLAY_PORT", ((IPEndPoint)free.LocalEndpoint).Port.ToString());
-            free.Stop();
+            Environment.SetEnvironmentVariable("SHIPHO_DIRECTPLAY_PORT", GameHarness.FreePort().ToString());
             string name = GameHarness.NewProfileName();
             Profile.Create(name, ShipType.PirateShip);
             Profile.Activate(name);

@@ -12,17 +12,31 @@ namespace ShipHo.Tests
     /// </summary>
     public class UpdateCheckTests
     {
-        private static bool AsksAfterLoading(string latest, out GameHarness game)
+        /// <summary>Runs the check with the update server announcing the latest version.</summary>
+        private static void Through(string latest, Action check)
         {
             GameHarness.Isolate();
             using (UpdateServer server = new UpdateServer(latest, 0))
             {
                 server.Start();
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + server.Port);
-                game = new GameHarness().Started();
-                WebRequest.DefaultWebProxy = GameHarness.NoServer;
-                return game.MessageBoxShows;
+                try
+                {
+                    check();
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = GameHarness.NoServer;
+                }
             }
+        }
+
+        private static bool AsksAfterLoading(string latest, out GameHarness game)
+        {
+            GameHarness started = null;
+            Through(latest, delegate { started = new GameHarness().Started(); });
+            game = started;
+            return game.MessageBoxShows;
         }
 
         [Fact]
@@ -53,13 +67,7 @@ namespace ShipHo.Tests
                 Assert.False(game.Get<UI.MainMenuDialog>("mainMenu").ShouldExitApplication);
 
                 Assert.False(game.MessageBoxShows);
-                using (UpdateServer server = new UpdateServer("1.0.0.1", 0))
-                {
-                    server.Start();
-                    WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + server.Port);
-                    new Util.UpdateCheck(game.Game).CheckForUpdate();
-                    WebRequest.DefaultWebProxy = GameHarness.NoServer;
-                }
+                Through("1.0.0.1", new Util.UpdateCheck(game.Game).CheckForUpdate);
                 game.Answer(true);
                 Assert.True(game.Get<UI.MainMenuDialog>("mainMenu").ShouldExitApplication);
                 for (int i = 0; i < 100 && !File.Exists(ran); i++)
