@@ -207,6 +207,32 @@ namespace ShipHo.Tests
             }
         }
 
+        // The host leaves a joined game, so its session is gone: ending the game still clears it,
+        // the title scene returns, and the game can host again.
+        [Fact]
+        public void GameWhoseHostLeftStillEnds()
+        {
+            using (TwoGames games = new TwoGames())
+            {
+                games.Engine.HostSession();
+                games.Frame(true);
+                Game joined = Game.JoinNetworkGame();
+                Assert.True(games.Until(() => RemoteShip(joined.Scene) != null));
+                games.Engine.DisposeImpl();
+                Assert.True(games.Until(() => RemoteShip(joined.Scene) == null
+                    && !GameHarness.Field<bool>(NetworkEngine.DefaultEngine, "connected")));
+
+                Game.CurrentGame.End();
+                games.H.Run(0.1);
+                Assert.True(Game.CurrentGame == null);
+                Assert.IsType<TitleScene>(games.H.Get<Scene>("scene"));
+
+                Game host = Game.HostNetworkGame();
+                games.H.Run(0.1);
+                Assert.True(Game.CurrentGame == host && host.Playing);
+            }
+        }
+
         // NetworkPlayerController's fire and special action are one-shot: the remote sub fires one
         // torpedo however many Control calls follow; the remote pirate ship's special action sinks it.
         [Fact]

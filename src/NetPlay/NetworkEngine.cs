@@ -626,9 +626,9 @@ namespace ShipHo.NetPlay
 		{
 			try
 			{
-				// Dispose is honoured only while connected; otherwise shouldDispose stays set and
-				// FinalizeEnd is not called.
-				if ( connected == true && PlayerEntity != null && connection != null )
+				// Dispose is honoured even when the connection is already gone (the host left, or
+				// no host was found); ship updates are sent only while connected.
+				if ( shouldDispose == true || ( connected == true && PlayerEntity != null && connection != null ) )
 				{
 					if ( shouldDispose == true )
 					{
