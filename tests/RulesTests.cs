@@ -41,7 +41,8 @@ namespace ShipHo.Tests
         }
 
         // Polygons intersect when a vertex of one lies in the other; IntersectsSphere needs a vertex
-        // within the radius; a transformed polygon moves with its matrix.
+        // within the radius; a transformed polygon moves with its matrix, a scaled one keeps its
+        // bounds up to date, and the copy of an empty one takes points.
         [Fact]
         public void PolygonsIntersectByTheirVertices()
         {
@@ -52,6 +53,13 @@ namespace ShipHo.Tests
             Assert.False(square.GetTranformed(Matrix.Translation(30, 0, 0)).Intersects(square));
             Assert.True(square.IntersectsSphere(12, 12, 3));
             Assert.False(square.IntersectsSphere(0, 0, 14));
+
+            Assert.False(square.Contains(15, 15));
+            square.Scale(2, 2);
+            Assert.True(square.Contains(15, 15));
+            Polygon empty = new Polygon().GetTranformed(Matrix.Identity);
+            square.TransformInTarget(Matrix.Identity, empty);
+            Assert.True(empty.Contains(15, 15));
         }
 
         // Only entities entirely behind a frustum plane are culled; the zoom stays between its

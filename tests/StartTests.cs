@@ -105,8 +105,8 @@ namespace ShipHo.Tests
             }
         }
 
-        // Ambient sounds play when added and replay at their end while looping; a sound that may
-        // not be interrupted keeps playing when added again.
+        // Ambient sounds play when added and replay at their end while looping, once however often
+        // they were added; a sound that may not be interrupted keeps playing when added again.
         [Fact]
         public void SoundMixerPlaysAndLoopsAmbientSounds()
         {
@@ -126,6 +126,12 @@ namespace ShipHo.Tests
             Assert.False(once.Playing);
             Assert.True(loop.Playing);
             loop.Stop();
+
+            Sound twice = mixer.AddAmbientSound("twice", once, true, true, 2, true);
+            mixer.AddAmbientSound("twice", once, true, true, 2, true);
+            WaitUntil(() => twice.numLoops < 2);
+            Assert.Equal(1, twice.numLoops);
+            once.Stop();
         }
 
         // A random sound first plays once the minimum period has passed, then again within its

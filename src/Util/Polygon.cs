@@ -43,8 +43,6 @@ namespace ShipHo.Util
 		/// <param name="capacity">The initial capacity of this polygon.</param>
 		public Polygon(int capacity)
 		{
-			// Capacity should be at least 1 if points will be added, since AddPoint grows the
-			// arrays by doubling the current count.
 			xpoints = new int[capacity];
 			ypoints = new int[capacity];
 		}
@@ -56,6 +54,7 @@ namespace ShipHo.Util
 				xpoints[i] = (int)Math.Round(xpoints[i] * xScale);
 				ypoints[i] = (int)Math.Round(ypoints[i] * yScale);
 			}
+			bounds = Rectangle.Empty;
 		}
 
 		/// <summary>
@@ -104,12 +103,12 @@ namespace ShipHo.Util
 		{
 			if(npoints == xpoints.Length)
 			{
-				// Doubles the capacity, e.g. 5, 10, 20.
-				int[] newPoints = new int[npoints * 2];
+				// Doubles the capacity, e.g. 5, 10, 20; an empty one grows to 1.
+				int[] newPoints = new int[Math.Max(npoints * 2, 1)];
 				Array.Copy(xpoints, 0, newPoints, 0, xpoints.Length);
 				xpoints = newPoints;
 
-				newPoints = new int[npoints * 2];
+				newPoints = new int[Math.Max(npoints * 2, 1)];
 				Array.Copy(ypoints, 0, newPoints, 0, ypoints.Length);
 				ypoints = newPoints;
 			}

@@ -116,8 +116,10 @@ namespace ShipHo.Util
 
             if (looping)
             {
-                // Handlers are added on every looping call, even for an existing sound, so repeat
-                // calls stack subscriptions and each ending can trigger several replays.
+                // Any handlers of an earlier looping call are removed first, so each ending
+                // replays once.
+                sound.Audio.Ending -= new EventHandler(sound.AudioEnding);
+                sound.SoundEnding -= new EventHandler(sound_Ending);
                 sound.Audio.Ending += new EventHandler(sound.AudioEnding);
                 sound.SoundEnding += new EventHandler(sound_Ending);
             }

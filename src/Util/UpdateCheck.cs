@@ -77,6 +77,8 @@ namespace ShipHo.Util
                 WebResponse newResp = newReq.GetResponse();
                 StreamReader read = new StreamReader(newResp.GetResponseStream());
                 string latestString = read.ReadLine();
+                read.Close();
+                newResp.Close();
 
                 Version latestVersion = new Version(latestString);
                 // A null current version makes this comparison true, so an unreadable version file
