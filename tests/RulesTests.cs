@@ -163,6 +163,8 @@ namespace ShipHo.Tests
             string name = GameHarness.NewProfileName();
             Profile saved = Profile.Create(name, ShipType.RobotSub);
             Assert.Null(Profile.Create(name, ShipType.PirateShip));
+            saved.SessionStats = new PlayerStats(0, 1, 2, 0, 0, 3, 1);
+            saved.Save();
 
             string other = GameHarness.ProfileFile(GameHarness.NewProfileName());
             using (FileStream fs = File.Create(other))
@@ -174,6 +176,8 @@ namespace ShipHo.Tests
                     loaded = p;
             Assert.Equal(ShipType.RobotSub, loaded.ShipType);
             Assert.Equal(5, loaded.ShipStats.MaxHitPoints);
+            Assert.Equal(3, loaded.CarreerStats.ShotsFired);
+            Assert.Equal(2, loaded.CarreerStats.HumanKills);
             Assert.Equal(Profile.GetProfiles().Count, Directory.GetFiles(Path.GetDirectoryName(other), "*.profile").Length - 1);
             File.Delete(other);
         }

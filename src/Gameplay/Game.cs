@@ -25,9 +25,9 @@ namespace ShipHo.Gameplay
 			set
 			{
 				currentGame = value;
-				// Raised on every assignment, including null; with no subscriber attached the
-				// event is null and this call throws.
-				CurrentGameChanged( value, new System.EventArgs() );
+				// Raised on every assignment, including null, when a subscriber is attached.
+				if ( CurrentGameChanged != null )
+					CurrentGameChanged( value, new System.EventArgs() );
 			}
 		}
 
@@ -114,6 +114,8 @@ namespace ShipHo.Gameplay
 		public static Game HostNetworkGame()
 		{
 			GameScene scene = CreateNetworkGameScene();
+			if ( scene.LocalPlayerShip == null )
+				return null;
 
 			Game game = new Game( scene );
 			game.networkGame = true;
@@ -134,6 +136,8 @@ namespace ShipHo.Gameplay
 		public static Game JoinNetworkGame()
 		{
 			GameScene scene = CreateNetworkGameScene();
+			if ( scene.LocalPlayerShip == null )
+				return null;
 
 			Game game = new Game( scene );
 			game.networkGame = true;
@@ -173,8 +177,7 @@ namespace ShipHo.Gameplay
 			else
 			{
 				MessageBox.Show( MessageBoxType.OK, "Please activate a profile before playing" );
-				// The scene is still returned without a local ship, so the caller gets a game with
-				// nothing to steer.
+				// The scene is returned without a local ship, and the caller starts no game.
 				CurrentGame = null;
 			}
 

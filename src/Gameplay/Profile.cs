@@ -185,8 +185,9 @@ namespace ShipHo.Gameplay
 				// A different profile may have a different tag, so UseCustomTag must look again.
 				CheckForTagFile = true;
 
-                // Raised even when value is null; throws if nothing is subscribed.
-                ProfileChanged( value, new System.EventArgs() );
+                // Raised even when value is null, when a subscriber is attached.
+                if ( ProfileChanged != null )
+                    ProfileChanged( value, new System.EventArgs() );
             }
 		}
 
@@ -290,18 +291,20 @@ namespace ShipHo.Gameplay
         {
 			// load existing profile here
             Profile result;
+            FileStream fs = null;
             try
             {
-				FileStream fs = new FileStream( file, FileMode.Open, FileAccess.Read );
+				fs = new FileStream( file, FileMode.Open, FileAccess.Read );
 				BinaryFormatter formatter = new BinaryFormatter();
 				formatter.Binder = new ProfileBinder();
-				// On failure the stream is not closed before null is returned.
 				result = (Profile) formatter.Deserialize( fs );
 				fs.Close();
 				return result;
             }
             catch ( Exception )
             {
+                if ( fs != null )
+                    fs.Close();
                 return null;
             }
         }
@@ -332,6 +335,7 @@ namespace ShipHo.Gameplay
         /// </summary>
         public void Save()
         {
+            FileStream fs = null;
             try
             {
 				// Stats are merged before writing, so they are counted even when the write then
@@ -339,13 +343,15 @@ namespace ShipHo.Gameplay
 				AddSessionStatsToCarreerStats();
 
 				// FileMode.Create truncates any existing profile of this name.
-				FileStream fs = new FileStream( ProfileFile, FileMode.Create, FileAccess.Write );
+				fs = new FileStream( ProfileFile, FileMode.Create, FileAccess.Write );
 				BinaryFormatter formatter = new BinaryFormatter();
 				formatter.Serialize( fs, this );
 				fs.Close();
             }
 			catch ( Exception ex )
 			{
+				if ( fs != null )
+					fs.Close();
 				MessageBox.Show( MessageBoxType.OK, "Error saving profile '" + Name + "':\n\n" + ex );
 			}
         }
@@ -367,6 +373,7 @@ namespace ShipHo.Gameplay
 
 			carreerStats.ShotsFired += sessionStats.ShotsFired;
 			carreerStats.ShotsHit += sessionStats.ShotsHit;
+			this.CarreerStats = carreerStats;
 
 			// Reset so the next Save does not add the same session twice.
 			this.SessionStats = PlayerStats.Empty;
