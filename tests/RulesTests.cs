@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using Microsoft.DirectX;
 using ShipHo.Common;
@@ -135,6 +136,50 @@ namespace ShipHo.Tests
             for (int i = 0; i < 100; i++)
                 bird.Decelerate();
             Assert.Equal(bird.MinSpeed, bird.CurrentSpeed);
+
+            // Turned right round, the model keeps its upper side up.
+            Assert.True(Vector3.Transform(new Vector3(0, 1, 0), bird.GetRotationMatrix(new Vector3(-1, 0, 0))).Y > 0.99f);
+        }
+
+        /// <summary>Something to run into: a bounding sphere and no hit region.</summary>
+        private sealed class Rock : Entity
+        {
+            public Rock(float radius) : base("island.x")
+            {
+                meshDescription = new MeshDescription("island.x", null, null, false, Vector3.Empty, radius, false, null);
+                initialized = true;
+                CanBeHit = true;
+            }
+        }
+
+        // A ship sailing far from the origin leaves wake parts where it was, newest first; running
+        // into a rock ahead, it bounces straight back.
+        [Fact]
+        public void ShipsLeaveAWakeAndBounceBackFromWhatTheyHit()
+        {
+            using (new GameHarness())
+            {
+                GameScene scene = new GameScene();
+                PirateShip ship = new PirateShip { Controller = new RandomBoundedController { Enabled = false } };
+                ship.SetMovementParameters(new Vector3(1000, 0, 1000), 50, new Vector3(1, 0, 0));
+                Assert.NotNull(ship.Mesh);
+                scene.AddShip(ship);
+                double time = 0;
+                for (int i = 0; i < 30; i++)
+                    scene.Update(new SceneInformation(new GameCamera(), 1 / 60f, time += 1 / 60.0));
+                Wake wake = scene.Entities.OfType<Wake>().Single();
+                WakePart[] parts = GameHarness.Field<WakePart[]>(wake, "parts");
+                int count = GameHarness.Field<int>(wake, "partCount");
+                Assert.True(count >= 3);
+                for (int i = 1; i < count; i++)
+                    Assert.True(parts[i].Position.X < parts[i - 1].Position.X);
+
+                scene.AddEntity(new Rock(30) { Position = ship.Position + new Vector3(60, 0, 0) });
+                Vector3 before = ship.Position;
+                scene.Update(new SceneInformation(new GameCamera(), 1 / 60f, time += 1 / 60.0));
+                Assert.True(ship.Position.X < before.X);
+                Assert.Equal(before.Z, ship.Position.Z, 2);
+            }
         }
 
         // A projectile flies at full speed straight at its target until spent, then turns to fall;

@@ -115,8 +115,7 @@ namespace ShipHo.Common
             leftWorldTransform *= Matrix.RotationAxis(this.ship.CurrentDirection, parameters.OutwardAngle);
             leftWorldTransform *= Matrix.Translation(Vector3.Multiply(dirOutward, -parameters.OutwardTranslation));
             leftWorldTransform *= Matrix.Translation(Vector3.Multiply(this.ship.CurrentDirection, parameters.DirectionalTranslation));
-            // The height is fixed at -3 here rather than taken from parameters.Y.
-            leftWorldTransform *= Matrix.Translation(this.Position.X, -3f, this.Position.Z);
+            leftWorldTransform *= Matrix.Translation(this.Position.X, parameters.Y, this.Position.Z);
 
             // This mirrors the left transform, with the spin, splay angle and sideways offset all
             // negated.
@@ -126,7 +125,7 @@ namespace ShipHo.Common
             rightWorldTransform *= Matrix.RotationAxis(this.ship.CurrentDirection, -parameters.OutwardAngle);
             rightWorldTransform *= Matrix.Translation(Vector3.Multiply(dirOutward, parameters.OutwardTranslation));
             rightWorldTransform *= Matrix.Translation(Vector3.Multiply(this.ship.CurrentDirection, parameters.DirectionalTranslation));
-            rightWorldTransform *= Matrix.Translation(this.Position.X, -3f, this.Position.Z);
+            rightWorldTransform *= Matrix.Translation(this.Position.X, parameters.Y, this.Position.Z);
 
             // Particles are only emitted above speed 10 and while the ship is afloat. The timer
             // also pauses while these conditions fail.

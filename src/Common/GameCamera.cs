@@ -175,6 +175,7 @@ namespace ShipHo.Common
             if (key == this.rotLeftKey)
             {
                 autoCamAlign = false;
+                shouldSetAutoAlign = false;
                 this.rotatingLeft = true;
                 this.rotatingRight = false;
             }
@@ -182,6 +183,7 @@ namespace ShipHo.Common
             if (key == this.rotRightKey)
             {
                 autoCamAlign = false;
+                shouldSetAutoAlign = false;
                 this.rotatingLeft = false;
                 this.rotatingRight = true;
             }

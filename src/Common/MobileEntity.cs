@@ -172,8 +172,8 @@ namespace ShipHo.Common
 			}
 		}
 		/// <summary>
-		/// Reflects the direction away from the hit entity across the plane through this entity
-		/// facing its right side, and moves along that at current speed.
+		/// Reflects the direction away from the hit entity across the plane facing this entity's
+		/// right side, and moves along that at current speed.
 		/// </summary>
 		public virtual void DoCollision(Entity entityHit, SceneInformation info)
 		{
@@ -185,7 +185,7 @@ namespace ShipHo.Common
 			Vector4 right4 = Vector3.Transform(curDir, m);
 			Vector3 right = new Vector3(right4.X, right4.Y, right4.Z);
 
-			Plane rightPlane = Plane.FromPointNormal(this.Position, right);
+			Plane rightPlane = Plane.FromPointNormal(Vector3.Empty, right);
 			Matrix mirror = Matrix.Identity;
 			mirror.Reflect(rightPlane);
 
@@ -274,8 +274,8 @@ namespace ShipHo.Common
 				}
 				else
 				{
-					Vector3 center = entityToTest.ModelCenter;
-					// Sphere test uses the model center truncated to integers and ignores Y.
+					Vector3 center = entityToTest.Position + entityToTest.ModelCenter;
+					// Sphere test uses the world model center truncated to integers and ignores Y.
 					return this.HitRegion.IntersectsSphere((int)center.X, (int)center.Z, (int)entityToTest.ModelRadius);
 				}
 			}
@@ -283,7 +283,7 @@ namespace ShipHo.Common
 			{
 				if (entityToTest.HasHitRegion)
 				{
-					Vector3 center = this.ModelCenter;
+					Vector3 center = this.Position + this.ModelCenter;
 					return entityToTest.HitRegion.IntersectsSphere((int)center.X, (int)center.Z, (int)this.ModelRadius);
 				}
 			}
@@ -299,9 +299,11 @@ namespace ShipHo.Common
 			// accurate near 0 and 180 degrees.
 			float angle = 2 * (float)Math.Atan2( Vector3.Subtract(this.modelDirection, directionVector).Length(), Vector3.Add(this.modelDirection, directionVector).Length() );
 			
-			// Opposite or equal directions give a zero cross product, leaving the rotation axis
-			// undefined.
-			Matrix rotMatrix = Matrix.RotationAxis( Vector3.Cross(this.modelDirection,  directionVector), angle);
+			// Opposite or equal directions give a zero cross product; they turn about the up axis.
+			Vector3 axis = Vector3.Cross(this.modelDirection,  directionVector);
+			if (axis.Length() == 0)
+				axis = new Vector3(0, 1, 0);
+			Matrix rotMatrix = Matrix.RotationAxis( axis, angle);
 			
 			return rotMatrix;
 		}

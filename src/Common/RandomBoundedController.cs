@@ -113,9 +113,8 @@ namespace ShipHo.Common
 			if (Math.Abs(centerDev.Y) > maxDistances.Y)
 			{
 				target.Y = -normDev.Y + (0.5f - Random);
-				// On a Y breach, X and Z are taken from the swapped Z and X parts, as written.
-				target.X = -normDev.Z + (0.25f - 0.5f*Random);
-				target.Z = -normDev.X + (0.25f - 0.5f*Random);
+				target.X = -normDev.X + (0.25f - 0.5f*Random);
+				target.Z = -normDev.Z + (0.25f - 0.5f*Random);
 			}
 
 			//head in the direction we deemed necessary.

@@ -274,9 +274,8 @@ namespace ShipHo.Common
 						{
 							if (textureName != null && !texturePool.ContainsKey(textureName))
 							{
-								// Textures reloaded here do not get the mip sublevels that
-								// GetTexture would normally generate.
-								texturePool.Add(textureName, LoadTexture(textureName));
+								// Reloaded as GetTexture loads them, with mip sublevels.
+								GetTexture(textureName);
 							}
 						}
 					}
@@ -339,7 +338,7 @@ namespace ShipHo.Common
 			//load the mesh
 			ExtendedMaterial[] mtrl;
 			// The mesh is loaded every time, even when it is already pooled; when it is not added
-			// to the pool, this copy is only used for measuring.
+			// to the pool, this copy is only used for measuring and then released.
 			Mesh mesh = LoadMesh(meshName, out mtrl);
 
 			//needed this for now, could get rid of it with minor changes.
@@ -360,6 +359,8 @@ namespace ShipHo.Common
 				out meshCenter);
 
 			mesh.VertexBuffer.Unlock();
+			if (meshPool[meshName] != mesh)
+				mesh.Dispose();
 
 			//get information about texture names
 			string[] textureNames = null;
@@ -385,14 +386,17 @@ namespace ShipHo.Common
 						if (poolWhenFetchingDescription && !texturePool.ContainsKey(textureNames[i]))
 						{
 							Texture texture = LoadTexture(mtrl[i].TextureFilename);
-							// Alpha is only detected for textures loaded here, so textures that
-							// were pooled earlier leave hasAlphaTextures false.
 							if (IsAlphaFormat(texture.GetLevelDescription(0).Format))
 							{
 								hasAlphaTextures = true;
 							}
 							
 							texturePool.Add(mtrl[i].TextureFilename, texture);
+						}
+						// A texture pooled earlier is checked for alpha as well.
+						else if (texturePool.ContainsKey(textureNames[i]) && IsAlphaFormat(((Texture)texturePool[textureNames[i]]).GetLevelDescription(0).Format))
+						{
+							hasAlphaTextures = true;
 						}
 					}
 				}

@@ -30,9 +30,8 @@ namespace ShipHo.Common {
 
 			if(partTimer > wakeTimeout) {
 				partTimer = 0;
-				// The new part goes in slot 0, then the shift below copies older parts back one
-				// slot, dropping the last once the array is full.
-				CreatePart(info, 0);
+				// The shift copies older parts back one slot, dropping the last once the array is
+				// full, then the new part goes in slot 0.
 				if(partCount < parts.Length) {
 					partCount++;
 				}
@@ -42,6 +41,7 @@ namespace ShipHo.Common {
 						parts[i] = parts[i - 1];
 					}
 				}
+				CreatePart(info, 0);
 			}
 
 			for(int i = 0; i < partCount; i++) {
@@ -66,9 +66,14 @@ namespace ShipHo.Common {
 
 		protected Matrix GetRotationMatrix(Vector3 directionVector) {
 			// Angle between the two directions via atan2 of difference and sum lengths, which
-			// stays accurate near 0 and 180 degrees.
+			// stays accurate near 0 and 180 degrees. Equal or opposite directions turn about the up
+			// axis.
 			float angle = 2 * (float)Math.Atan2(Vector3.Subtract(modelDirection, directionVector).Length(), Vector3.Add(modelDirection, directionVector).Length());
-			Matrix rotationMatrix = Matrix.RotationAxis(Vector3.Cross(modelDirection, directionVector), angle);
+			Vector3 axis = Vector3.Cross(modelDirection, directionVector);
+			if(axis.Length() == 0) {
+				axis = new Vector3(0, 1, 0);
+			}
+			Matrix rotationMatrix = Matrix.RotationAxis(axis, angle);
 
 			return rotationMatrix;
 		}
