@@ -85,8 +85,7 @@ namespace ShipHo.UI
 				return;
 			}
 
-			// The untrimmed text is used, so leading or trailing spaces end up in the file name.
-			string name = this.playerName.Text;
+			string name = this.playerName.Text.Trim();
 			ShipType type = (ShipType)this.shipType.GetSelectedData();
 			
 			Profile profile = Profile.Create( name, type );

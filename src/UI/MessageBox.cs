@@ -109,7 +109,7 @@ namespace ShipHo.UI
 
 		private void okButton_Click(object sender, EventArgs e)
 		{
-			CloseDialog(MessageBoxResult.No);
+			CloseDialog(MessageBoxResult.Yes);
 		}
 
 		private void cancelButton_Click(object sender, EventArgs e)
