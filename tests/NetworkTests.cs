@@ -207,6 +207,36 @@ namespace ShipHo.Tests
             }
         }
 
+        // A third game joining later is told of every ship by the host: the host's and the first
+        // joiner's, each of its own type.
+        [Fact]
+        public void ThirdGameIsToldOfEveryShip()
+        {
+            using (TwoGames games = new TwoGames())
+            {
+                games.Engine.HostSession();
+                games.Frame(true);
+                Game joined = Game.JoinNetworkGame();
+                Assert.True(games.Until(() => RemoteShip(joined.Scene) != null));
+
+                NetworkEngine third = new NetworkEngine();
+                GameScene scene = new GameScene();
+                scene.LocalPlayerShip = new PirateShip();
+                third.CurrentGame = new Game(scene);
+                third.JoinSession();
+                third.Update(Info(0));
+                Game.CurrentGame = joined;
+                double time = 0;
+                Assert.True(games.Until(delegate
+                {
+                    scene.Update(Info(time += 1 / 60.0));
+                    third.Update(Info(time));
+                    return scene.Entities.OfType<RobotSub>().Count(s => s.Controller is NetworkPlayerController) == 2;
+                }));
+                third.DisposeImpl();
+            }
+        }
+
         // The host leaves a joined game, so its session is gone: ending the game still clears it,
         // the title scene returns, and the game can host again.
         [Fact]
