@@ -385,16 +385,11 @@ namespace ShipHo.Common
 						//pool the texture, if we're supposed to...
 						if (poolWhenFetchingDescription && !texturePool.ContainsKey(textureNames[i]))
 						{
-							Texture texture = LoadTexture(mtrl[i].TextureFilename);
-							if (IsAlphaFormat(texture.GetLevelDescription(0).Format))
-							{
-								hasAlphaTextures = true;
-							}
-							
-							texturePool.Add(mtrl[i].TextureFilename, texture);
+							texturePool.Add(mtrl[i].TextureFilename, LoadTexture(mtrl[i].TextureFilename));
 						}
-						// A texture pooled earlier is checked for alpha as well.
-						else if (texturePool.ContainsKey(textureNames[i]) && IsAlphaFormat(((Texture)texturePool[textureNames[i]]).GetLevelDescription(0).Format))
+
+						// Alpha is detected for every pooled texture, loaded here or earlier.
+						if (texturePool.ContainsKey(textureNames[i]) && IsAlphaFormat(((Texture)texturePool[textureNames[i]]).GetLevelDescription(0).Format))
 						{
 							hasAlphaTextures = true;
 						}
