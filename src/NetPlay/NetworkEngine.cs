@@ -289,7 +289,11 @@ namespace ShipHo.NetPlay
 						// OnConnectComplete.
 						connected = true;
 					}
-					catch {}
+					catch ( Exception exp )
+					{
+						// The game still starts, alone; the player is told no session was opened.
+						MessageBox.Show( MessageBoxType.OK, "The game could not be hosted:\n\n" + exp.Message );
+					}
 				}
 				else
 				{
