@@ -74,6 +74,19 @@ namespace ShipHo.Tests
                 return true;
             }
 
+            /// <summary>
+            /// The other game hosts and the game under test joins it; returns the joined game once
+            /// it shows the host's ship.
+            /// </summary>
+            public Game HostAndJoin()
+            {
+                Engine.HostSession();
+                Frame(true);
+                Game joined = Game.JoinNetworkGame();
+                Assert.True(Until(() => RemoteShip(joined.Scene) != null));
+                return joined;
+            }
+
             public void Dispose()
             {
                 if (Game.CurrentGame != null)
@@ -181,11 +194,8 @@ namespace ShipHo.Tests
         {
             using (TwoGames games = new TwoGames())
             {
-                games.Engine.HostSession();
-                games.Frame(true);
-                Game joined = Game.JoinNetworkGame();
-                Assert.True(games.Until(() => RemoteShip(games.Scene) != null
-                    && RemoteShip(joined.Scene) != null));
+                Game joined = games.HostAndJoin();
+                Assert.True(games.Until(() => RemoteShip(games.Scene) != null));
                 Ship mine = joined.Scene.LocalPlayerShip, copy = RemoteShip(games.Scene);
                 // The host's ship leaves the start point, out of the torpedoes' way.
                 games.Scene.LocalPlayerShip.Position = new Vector3(0, 0, 1000);
@@ -214,10 +224,7 @@ namespace ShipHo.Tests
         {
             using (TwoGames games = new TwoGames())
             {
-                games.Engine.HostSession();
-                games.Frame(true);
-                Game joined = Game.JoinNetworkGame();
-                Assert.True(games.Until(() => RemoteShip(joined.Scene) != null));
+                Game joined = games.HostAndJoin();
 
                 NetworkEngine third = new NetworkEngine();
                 GameScene scene = new GameScene();
@@ -244,10 +251,7 @@ namespace ShipHo.Tests
         {
             using (TwoGames games = new TwoGames())
             {
-                games.Engine.HostSession();
-                games.Frame(true);
-                Game joined = Game.JoinNetworkGame();
-                Assert.True(games.Until(() => RemoteShip(joined.Scene) != null));
+                Game joined = games.HostAndJoin();
                 games.Engine.DisposeImpl();
                 Assert.True(games.Until(() => RemoteShip(joined.Scene) == null
                     && !GameHarness.Field<bool>(NetworkEngine.DefaultEngine, "connected")));
