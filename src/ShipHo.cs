@@ -438,7 +438,7 @@ namespace ShipHo
             {
                 // Picks a tip by rounding Random times (Count - 1). With 5 lines and Random 0.6
                 // this gives round(2.4) = 2, so the index stays within 0..Count-1.
-                this.didYouKnowLine = (string) this.didYouKnowLines[(int) Math.Round((double) (this.Random * (this.didYouKnowLines.Count - 1)))];
+                this.didYouKnowLine = (string) this.didYouKnowLines[(int) Math.Round(this.Random * (this.didYouKnowLines.Count - 1))];
                 SetCursor(System.Windows.Forms.Cursors.AppStarting);
                 loadingBackgroundSound.Play();
                 this.preloadStart = appTime;
@@ -617,7 +617,7 @@ namespace ShipHo
 
           // The heart size scales with backbuffer width: 640 wide gives 12 + 10 = 22 pixels, and
           // 1280 gives 32. Each heart is followed by a 2-pixel gap.
-          int sz = 12 + (int)Math.Round((double)(((float)this.sampleFramework.BackBufferSurfaceDescription.Width / 640)*10));
+          int sz = 12 + (int)Math.Round(((float)this.sampleFramework.BackBufferSurfaceDescription.Width / 640)*10);
 
           int width = sz + 2;
 
@@ -753,7 +753,7 @@ namespace ShipHo
                         // cursor at (480,120) gives (0.5, 0.5).
                         float centerx = this.sampleFramework.BackBufferSurfaceDescription.Width / 2,
                             centery = this.sampleFramework.BackBufferSurfaceDescription.Height / 2;
-                        float dx = (float)x - centerx, dy = centery - (float)y;
+                        float dx = x - centerx, dy = centery - y;
 
                         this.playerController.UpdateMouseDirection(new Vector3(dx / centerx, dy / centery, 0));
                         break;

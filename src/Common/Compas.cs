@@ -93,7 +93,7 @@ namespace ShipHo.Common
                 this.showSpeedometer = true;
                 // Speed is given as a fraction of MaxSpeed, with reverse clamped to 0. It can go
                 // above 1 if the measured speed exceeds MaxSpeed.
-                this.currentSpeed = (float)Math.Max(info.Camera.AttachedEntity.MeasuredSpeed, 0f) / (float)info.Camera.AttachedEntity.MaxSpeed;
+                this.currentSpeed = Math.Max(info.Camera.AttachedEntity.MeasuredSpeed, 0f) / info.Camera.AttachedEntity.MaxSpeed;
                 this.speedArrowToUse = this.speedometerArrow;
 
                 if(info.Camera.AttachedEntity is global::ShipHo.Common.Ship)

@@ -111,8 +111,8 @@ namespace ShipHo.UI
 			for(int i = 0; i < numPages;i++)
 			{
 				// The button id is the enum value, which pageButton_Click casts back to a page.
-				b = AddButton((int)pages[i], ((OptionsDialogPage)pages[i]).ToString(), xPos, yPos, buttonWidth, buttonHeight);
-				if((OptionsDialogPage)pages[i] == currentPage)
+				b = AddButton((int)pages[i], pages[i].ToString(), xPos, yPos, buttonWidth, buttonHeight);
+				if(pages[i] == currentPage)
 				{
 					// The shown page's button is disabled and gets no handler, so the current page
 					// cannot be selected again.
@@ -193,17 +193,17 @@ namespace ShipHo.UI
 
 		private void AddMusicPage()
 		{
-			AddStatic(200, ((OptionsDialogPage)currentPage).ToString(), 20, 60, 200, 20);
+			AddStatic(200, currentPage.ToString(), 20, 60, 200, 20);
 		}
 
 		private void AddUpdatesPage()
 		{
-			AddStatic(200, ((OptionsDialogPage)currentPage).ToString(), 20, 60, 200, 20);
+			AddStatic(200, currentPage.ToString(), 20, 60, 200, 20);
 		}
 
 		private void AddProfilePage()
 		{
-			AddStatic(200, ((OptionsDialogPage)currentPage).ToString(), 20, 60, 200, 20);
+			AddStatic(200, currentPage.ToString(), 20, 60, 200, 20);
 		}
 		#endregion
 
