@@ -205,8 +205,6 @@ namespace ShipHo
       this.menuSprite = new Sprite(e.Device);
       this.overlaySprite = new Sprite(e.Device);
 
-      float fAspectRatio = ((float)desc.Width) / desc.Height;
-
       mainMenu.SetLocation(0, desc.Height - 75);
       mainMenu.SetSize(desc.Width, 50);
       mainMenu.Reset();
@@ -933,8 +931,7 @@ namespace ShipHo
       {
         case ShipType.RobotSub:
         {
-          Ship robotSub = new RobotSub();
-          replacement = robotSub;
+          replacement = new RobotSub();
           break;
         }
 

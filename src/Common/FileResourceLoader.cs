@@ -48,17 +48,14 @@ namespace ShipHo.Common {
 			try {
 				// Compile errors are caught and reported as a null effect, so callers must check
 				// for null before use.
-				Effect effect = Effect.FromFile(device, ResourceFolder + effectName, new Macro[0], null, "", ShaderFlags.None, effectPool, out errors);
-				return effect;
+				return Effect.FromFile(device, ResourceFolder + effectName, new Macro[0], null, "", ShaderFlags.None, effectPool, out errors);
 			} catch(Exception) {
 				return null;
 			}
 		}
 
 		public StreamReader LoadTextResource(string textName) {
-			StreamReader sr = File.OpenText(ResourceFolder + textName);
-
-			return sr;
+			return File.OpenText(ResourceFolder + textName);
 		}
 
 		public ArrayList LoadTextResourceLines(string textName) {

@@ -303,9 +303,7 @@ namespace ShipHo.Common
 			Vector3 axis = Vector3.Cross(this.modelDirection,  directionVector);
 			if (axis.Length() == 0)
 				axis = new Vector3(0, 1, 0);
-			Matrix rotMatrix = Matrix.RotationAxis( axis, angle);
-			
-			return rotMatrix;
+			return Matrix.RotationAxis( axis, angle);
 		}
 
 		public void Accelerate()

@@ -510,9 +510,7 @@ namespace ShipHo.Common
 		/// <returns>The texture object.</returns>
 		private Texture LoadTexture(string textureName)
 		{
-			Texture texture = resourceLoader.LoadTexture(currentDevice, textureName);
-				
-			return texture;
+			return resourceLoader.LoadTexture(currentDevice, textureName);
 		}
 
 		/// <summary>

@@ -73,9 +73,7 @@ namespace ShipHo.Common {
 			if(axis.Length() == 0) {
 				axis = new Vector3(0, 1, 0);
 			}
-			Matrix rotationMatrix = Matrix.RotationAxis(axis, angle);
-
-			return rotationMatrix;
+			return Matrix.RotationAxis(axis, angle);
 		}
 
 

@@ -30,7 +30,6 @@ namespace ShipHo.UI
 		/// </summary>
 		public void CurrentGameChanged(object sender, EventArgs args)
 		{
-			Game game = (Game)sender;
 			if(Game.GamePlaying)
 			{
 				hostButton.IsEnabled = false;

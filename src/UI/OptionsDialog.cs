@@ -300,8 +300,7 @@ namespace ShipHo.UI
 		{
 			Button b = (Button)sender;
 			// Page buttons are created with their button IDs as their OptionsDialogPage index.
-			int id = b.ID;
-			pageButtonClicked = (OptionsDialogPage)id;
+			pageButtonClicked = (OptionsDialogPage)b.ID;
 			if(pageChanged)
 			{
 				MessageBox.Show(MessageBoxType.YesNo, "Do you wish to save the changes made on this page?", new MessageBoxCallback(ChangePage));
