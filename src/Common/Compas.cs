@@ -96,7 +96,7 @@ namespace ShipHo.Common
                 this.currentSpeed = Math.Max(info.Camera.AttachedEntity.MeasuredSpeed, 0f) / info.Camera.AttachedEntity.MaxSpeed;
                 this.speedArrowToUse = this.speedometerArrow;
 
-                if(info.Camera.AttachedEntity is global::ShipHo.Common.Ship)
+                if(info.Camera.AttachedEntity is Ship)
                 {
                     Ship ship = (Ship)info.Camera.AttachedEntity;
                     if(ship.Sinking || ship.Sunk)
@@ -106,7 +106,7 @@ namespace ShipHo.Common
                         return;
                     }
 
-                    if(ship.Controller is global::ShipHo.Common.LocalHumanController)
+                    if(ship.Controller is LocalHumanController)
                     {
                         if(((LocalHumanController)ship.Controller).SpeedLocked)
                         {

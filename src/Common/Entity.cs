@@ -67,7 +67,7 @@ namespace ShipHo.Common
         /// The same Polygon instance is returned on every call and overwritten each time. A caller
         /// keeping it across calls will see it change.
         /// </summary>
-        public global::ShipHo.Util.Polygon HitRegion
+        public Polygon HitRegion
         {
             get
             {
@@ -264,7 +264,7 @@ namespace ShipHo.Common
                     string textureName = this.meshDescription.textureNames[i];
                     // For ships with a custom tag enabled, every subset that has a texture is
                     // drawn with the profile's tag file.
-                    if (this is global::ShipHo.Common.Ship && this.meshDescription.textureNames[i] != null && Gameplay.Profile.UseCustomTag)
+                    if (this is Ship && this.meshDescription.textureNames[i] != null && Gameplay.Profile.UseCustomTag)
                     {
                         textureName = Gameplay.Profile.CurrentProfile.TagFile;
                     }
@@ -284,7 +284,7 @@ namespace ShipHo.Common
                     device.Material = this.meshDescription.meshMaterials[i];
 
                     string textureName = this.meshDescription.textureNames[i];
-                    if (this is global::ShipHo.Common.Ship && this.meshDescription.textureNames[i] != null && Gameplay.Profile.UseCustomTag)
+                    if (this is Ship && this.meshDescription.textureNames[i] != null && Gameplay.Profile.UseCustomTag)
                     {
                         textureName = Gameplay.Profile.CurrentProfile.TagFile;
                     }

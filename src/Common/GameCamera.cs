@@ -263,9 +263,9 @@ namespace ShipHo.Common
                 noCam = false;
             }
             
-            if(me is global::ShipHo.Common.Ship)
+            if(me is Ship)
             {
-                global::ShipHo.Common.Ship ship = me as global::ShipHo.Common.Ship;
+                Ship ship = me as Ship;
 
                 if (ship.Sinking || ship.Sunk)
                 {

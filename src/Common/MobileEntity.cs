@@ -114,7 +114,7 @@ namespace ShipHo.Common
 		{
 			// Network-driven entities take their motion from the controller each frame and skip
 			// the local timer, steering and collision.
-			if ( this.Controller is global::ShipHo.NetPlay.NetworkPlayerController )
+			if ( this.Controller is NetPlay.NetworkPlayerController )
 			{
 				this.Controller.Control(this, info);
 				this.RotationMatrix = GetRotationMatrix(this.currentDirection);
@@ -196,7 +196,7 @@ namespace ShipHo.Common
 			this.Position += Vector3.Scale(newDir, this.currentSpeed * this.updateInterval);
 			
 			if (this.controller is LocalHumanController)
-				global::ShipHo.Util.SoundMixer.DefaultMixer.AddAmbientSound("ShipHo.Common.PlayerShip.Collide", ResourceManager.DefaultManager.GetAudio("thud.wav"), true, false, false);
+				Util.SoundMixer.DefaultMixer.AddAmbientSound("ShipHo.Common.PlayerShip.Collide", ResourceManager.DefaultManager.GetAudio("thud.wav"), true, false, false);
 		}
 		public override void  Render(Device device, Cull cullMode)
 		{
