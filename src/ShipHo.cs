@@ -813,22 +813,22 @@ namespace ShipHo
       Application.EnableVisualStyles();
       using (Framework f = new Framework())
       {
-        ShipHo version = new ShipHo(f);
+        ShipHo mainApp = new ShipHo(f);
 
-        f.Disposing += new EventHandler(version.OnDestroyDevice);
-        f.DeviceLost += new EventHandler(version.OnLostDevice);
-        f.DeviceCreated += new DeviceEventHandler(version.OnCreateDevice);
-        f.DeviceReset += new DeviceEventHandler(version.OnResetDevice);
+        f.Disposing += new EventHandler(mainApp.OnDestroyDevice);
+        f.DeviceLost += new EventHandler(mainApp.OnLostDevice);
+        f.DeviceCreated += new DeviceEventHandler(mainApp.OnCreateDevice);
+        f.DeviceReset += new DeviceEventHandler(mainApp.OnResetDevice);
 
-        f.SetWndProcCallback(new WndProcCallback(version.OnMsgProc));
-        f.SetCallbackInterface(version);
+        f.SetWndProcCallback(new WndProcCallback(mainApp.OnMsgProc));
+        f.SetCallbackInterface(mainApp);
 
         try
         {
           f.SetCursorSettings(true, true);
           // InitializeApplication runs before the device exists, so it must not touch Direct3D
           // resources. OnResetDevice creates those later.
-          version.InitializeApplication();
+          mainApp.InitializeApplication();
 
           f.Initialize(true, true, true);
           f.CreateWindow("Ship Ho!  -  Naval Entertaining Aggression Release");
@@ -854,9 +854,9 @@ namespace ShipHo
           int width = int.Parse(res.Substring(0, res.IndexOf("x")));
           int height = int.Parse(res.Substring(res.IndexOf("x") + 1));
 
-          f.Window.KeyDown += new KeyEventHandler(version.OnKeyEvent);
+          f.Window.KeyDown += new KeyEventHandler(mainApp.OnKeyEvent);
 
-          f.CreateDevice(0, windowed, width, height, version);
+          f.CreateDevice(0, windowed, width, height, mainApp);
 
           // Toggling twice leaves the window in the same mode it was created in. The device is
           // still created with the windowed flag taken from the configuration.

@@ -254,13 +254,13 @@ namespace ShipHo.Common
         #region IUpdateable
         public void Update(SceneInformation info)
         {
-            // noCam is actually true when the camera should follow. It becomes false when the
-            // camera is detached or the ship is sinking or sunk, and then the camera freezes.
-            bool noCam = true;
+            // The camera follows the attached entity. It stops following when the camera is
+            // detached or the ship is sinking or sunk, and then the camera freezes.
+            bool followEntity = true;
 
             if(this.me == null)
             {
-                noCam = false;
+                followEntity = false;
             }
             
             if(me is Ship)
@@ -269,11 +269,11 @@ namespace ShipHo.Common
 
                 if (ship.Sinking || ship.Sunk)
                 {
-                    noCam = false;
+                    followEntity = false;
                 }
             }
 
-            if (noCam)
+            if (followEntity)
             {
                 float diff = this.targetDistance - this.currentDistance;
                 // The distance eases in exponentially at a rate of FrameTime times the gap, and

@@ -231,7 +231,7 @@ namespace ShipHo.Common
 			// Start distance; hits farther than this are not chosen as closest.
 			float closest = 30000.0f;
 			Entity hitEntity = null;
-			bool returnBool = false;
+			bool hitFound = false;
 			if ( this.CanBeHit && this.Controller != null)
 			{
 				for (int i = 0; i < this.CurrentScene.Entities.Count; i++)
@@ -251,14 +251,14 @@ namespace ShipHo.Common
 							{
 								closest = distance;
 								hitEntity = toCompare;
-								returnBool = true;
+								hitFound = true;
 							}
 						}
 					}
 				}
 			}
 			entityHit = hitEntity;
-			return returnBool;
+			return hitFound;
 		}
 		private bool HitTest(Entity entityToTest, out float distance)
 		{

@@ -239,11 +239,11 @@ namespace ShipHo.Common
 				// The particles are spread evenly around a circle in the XZ plane; with 5
 				// particles the step is 72 degrees. A count of 0 skips the loop, so the division
 				// never runs.
-				float deltaDeg = 2*(float)Math.PI/initialCircleCount;
+				float deltaAngle = 2*(float)Math.PI/initialCircleCount;
 				Vector3 initialDirection = new Vector3(
-					(float)Math.Sin(deltaDeg*i),
+					(float)Math.Sin(deltaAngle*i),
 					0.1f,
-					(float)Math.Cos(deltaDeg*i)
+					(float)Math.Cos(deltaAngle*i)
 				);
 
 				Vector3 initialVelocity = initialDirection * initialSpeed;
@@ -266,11 +266,11 @@ namespace ShipHo.Common
 			{
 				// These rise with a random upward part from 1 to 3, which makes a taller plume
 				// than the expansion ring.
-				float deltaDeg = 2*(float)Math.PI/highCircleCount;
+				float deltaAngle = 2*(float)Math.PI/highCircleCount;
 				Vector3 initialDirection = new Vector3(
-					(float)Math.Sin(deltaDeg*i),
+					(float)Math.Sin(deltaAngle*i),
 					1.0f + 2.0f*Random,
-					(float)Math.Cos(deltaDeg*i)
+					(float)Math.Cos(deltaAngle*i)
 				);
 
 				Vector3 initialVelocity = initialDirection * initialSpeed;
@@ -293,11 +293,11 @@ namespace ShipHo.Common
 			{
 				// These travel three times faster and slow down harder, -0.7 against -0.1, so the
 				// ring spreads out and then stalls.
-				float deltaDeg = 2*(float)Math.PI/lowCircleCount;
+				float deltaAngle = 2*(float)Math.PI/lowCircleCount;
 				Vector3 initialDirection = new Vector3(
-					(float)Math.Sin(deltaDeg*i),
+					(float)Math.Sin(deltaAngle*i),
 					0.2f + 0.3f*Random,
-					(float)Math.Cos(deltaDeg*i)
+					(float)Math.Cos(deltaAngle*i)
 				);
 
 				Vector3 initialVelocity = initialDirection * initialSpeed*3;

@@ -273,8 +273,8 @@ namespace ShipHo.Common
 			Vector3 forward = CurrentDirection;
 			// The forward direction is rotated 90 degrees about Y to get a horizontal side axis
 			// for the tilt.
-			Matrix mtxRotateNeg90 = Matrix.RotationAxis(new Vector3(0,1,0), (float)Math.PI/2);
-			Vector4 n = Vector3.Transform(forward, mtxRotateNeg90);
+			Matrix mtxRotate90 = Matrix.RotationAxis(new Vector3(0,1,0), (float)Math.PI/2);
+			Vector4 n = Vector3.Transform(forward, mtxRotate90);
 
 			//we'll figure out everything manually instead!
 
