@@ -83,7 +83,7 @@ namespace ShipHo.Common
 
                 Vector3 top = Position;
 
-                Matrix rotation = (Matrix.RotationAxis(new Vector3(0, 1, 0), (float)Math.PI / 2));
+                Matrix rotation = Matrix.RotationAxis(new Vector3(0, 1, 0), (float)Math.PI / 2);
                 Vector4 transform = Vector3.Transform(new Vector3(torpedeTube, 0, torpedeTube), rotation);
                 Vector3 wingOffset = new Vector3(transform.X, transform.Y, transform.Z);
 

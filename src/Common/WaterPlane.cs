@@ -193,7 +193,7 @@ namespace ShipHo.Common {
 
 					device.Clear(ClearFlags.ZBuffer | ClearFlags.Target, 0xEFEFFF, 1.0f, 0);
 
-					reflectViewMatrix = (Matrix.Identity);
+					reflectViewMatrix = Matrix.Identity;
 					// Mirrors the world across the water plane, then applies the camera view;
 					// Render reuses this matrix, so reflection must be rendered first in a frame.
 					reflectViewMatrix.Reflect(reflectPlane);

@@ -9,7 +9,7 @@ using ShipHo.Gameplay;
 namespace ShipHo.UI
 {
 	/// <summary>
-	/// Class <kaw>MainMenuDialog</kaw> implements the game's main menu user interface. From here, the player
+	/// Class <c>MainMenuDialog</c> implements the game's main menu user interface. From here, the player
 	/// can start skirmish mode games, network games, and replays, as well as access options and
 	/// help menus.
 	/// </summary>

@@ -9,7 +9,7 @@ using ShipHo.Gameplay;
 namespace ShipHo.UI
 {
 	/// <summary>
-	/// Class <kaw>NetworkGameDialog</kaw> lets the player host or join a network game, or leave
+	/// Class <c>NetworkGameDialog</c> lets the player host or join a network game, or leave
 	/// the game currently running.
 	/// </summary>
 	public class NetworkGameDialog : Dialog

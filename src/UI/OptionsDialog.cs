@@ -11,7 +11,7 @@ using ShipHo.Util;
 namespace ShipHo.UI
 {
 	/// <summary>
-	/// Class <kaw>OptionsDialog</kaw> implements the game's options dialog.
+	/// Class <c>OptionsDialog</c> implements the game's options dialog.
 	/// </summary>
 	public class OptionsDialog : Dialog
 	{

@@ -11,7 +11,7 @@ using ShipHo.Gameplay;
 namespace ShipHo.UI
 {
 	/// <summary>
-	/// Class <kaw>ProfilesDialog</kaw> implements the game's profiles dialog.
+	/// Class <c>ProfilesDialog</c> implements the game's profiles dialog.
 	/// </summary>
 	public class ProfilesDialog : Dialog
 	{
