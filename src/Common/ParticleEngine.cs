@@ -180,7 +180,7 @@ namespace ShipHo.Common
 
 					//position is based on initial position and speed
 					p.Position = p.InitialVelocity*timeSinceCreation + p.InitialPosition + p.Acceleration*timeSinceCreation*timeSinceCreation;
-					// Writing back is what keeps the change if Particle is a value type; assigning
+					// Particle is a value type, so the changed copy is written back; assigning
 					// fields on the local copy alone would be lost.
 					activeParticles[i] = p;
 				}

@@ -117,7 +117,7 @@ namespace ShipHo.Common
                     if (Position.Y > subDiveDepth)
                     {
                         // Dive depth is negative, so this descends at 19.5/4, about 4.9 units per
-                        // second, taking roughly 3.residual seconds from -3.25.
+                        // second, taking about 3.3 seconds from -3.25.
                         Position = new Vector3(Position.X, Position.Y + info.FrameTime * subDiveDepth / 4f, Position.Z);
                     }
                     else

@@ -210,8 +210,7 @@ namespace ShipHo.Common
 
 			//send sinking sound
 			SoundMixer.DefaultMixer.AddAmbientSound("ShipHo.Common.Ship.Sinking.Bubbles", ResourceManager.DefaultManager.GetAudio("bubbles.wav"), true, false);
-			// Both sounds start together. The keys look like they identify each sound to the
-			// mixer.
+			// Both sounds start together, each under its own key in the mixer.
 			SoundMixer.DefaultMixer.AddAmbientSound("ShipHo.Common.Ship.Sinking.Effect", ResourceManager.DefaultManager.GetAudio("ship-down.wav"), true, false);
 		}
 
@@ -407,8 +406,8 @@ namespace ShipHo.Common
 		{
 			get
 			{
-				// Returning a changed copy means that when BowsprayParameters is a struct, the
-				// shared Default stays untouched.
+				// BowsprayParameters is a struct, so this changes a copy and the shared Default
+				// stays untouched.
 				BowsprayParameters original = base.BowsprayParameters;
 				original.Scale = 0.7f;
 				original.DirectionalTranslation = 21.2f;
@@ -425,7 +424,7 @@ namespace ShipHo.Common
 		/// </summary>
 		public PirateShip(): base("ship.x")
 		{
-			// The ship model points along +X, not the default direction.
+			// The ship model points along +X.
 			ModelDirection = new Vector3(1, 0, 0);
 		}
 
