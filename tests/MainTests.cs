@@ -50,9 +50,8 @@ namespace ShipHo.Tests
             Click(800 / 2 - 60, (600 - 150) / 2 + 120);
         }
 
-        // Jobs 1, 4 and 6: the game starts in the stored resolution and re-activates the stored
-        // profile; Quit asks first, No keeps playing, Yes ends the game with exit code 0 and saves
-        // the configuration.
+        // The game starts in the stored resolution and re-activates the stored profile; Quit asks
+        // first, No keeps playing, Yes ends the game with exit code 0 and saves the configuration.
         [Fact]
         public void QuitAsksThenEndsTheGameAndSavesTheConfiguration()
         {

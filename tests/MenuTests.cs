@@ -36,7 +36,7 @@ namespace ShipHo.Tests
             h.ClickDialogButton(0, 2);
         }
 
-        // Job 2: the new profile is written, becomes current and its ship sails into the title scene.
+        // The new profile is written, becomes current and its ship sails into the title scene.
         [Fact]
         public void CreateProfileWritesItAndSailsItsShipIn()
         {
@@ -81,8 +81,8 @@ namespace ShipHo.Tests
             Assert.NotEqual(name, Profile.CurrentProfile == null ? null : Profile.CurrentProfile.Name);
         }
 
-        // Job 3: activating a listed profile makes it current and stored as active; the previous
-        // ship sinks and the new one sails in.
+        // Activating a listed profile makes it current and stored as active; the previous ship
+        // sinks and the new one sails in.
         [Fact]
         public void ActivateProfileFromTheList()
         {
@@ -108,8 +108,7 @@ namespace ShipHo.Tests
             return GameHarness.Field<T>(h.Get<OptionsDialog>("optionsDialog"), field);
         }
 
-        // Job 4: OK stores the video page and notes the display mode change; Cancel keeps the old
-        // values.
+        // OK stores the video page and notes the display mode change; Cancel keeps the old values.
         [Fact]
         public void OptionsStoreTheVideoPageOnOK()
         {
@@ -162,7 +161,7 @@ namespace ShipHo.Tests
             Assert.Equal(windowed, Configuration.Current.GetBool("ShipHo.Display.Windowed", !windowed));
         }
 
-        // Job 5: the skirmish game is not yet available; OK closes the message.
+        // The skirmish game is not yet available; OK closes the message.
         [Fact]
         public void SkirmishIsNotYetAvailable()
         {

@@ -19,8 +19,8 @@ namespace ShipHo.Tests
             ResourceManager.DefaultManager.GetAudio("loading-bgsound.wma").CurrentPosition = 0;
         }
 
-        // Job 1: the loading screen shows a tip while every resource loads, one a frame, then the
-        // title scene with its menu, and the ambient sounds start.
+        // The loading screen shows a tip while every resource loads, one a frame, then the title
+        // scene with its menu, and the ambient sounds start.
         [Fact]
         public void StartLoadsBehindTheLoadingScreenThenShowsTheTitleScene()
         {

@@ -10,7 +10,7 @@ using WindowMessage = Microsoft.Samples.DirectX.UtilityToolkit.NativeMethods.Win
 namespace ShipHo.Tests
 {
     /// <summary>
-    /// Jobs 7, 9 and 11 in one game: Host game, steer with mouse and keys, Change profile ends it.
+    /// In one game: Host game, steer with mouse and keys, Change profile ends it.
     /// </summary>
     public class SteeringTests : IDisposable
     {

@@ -7,8 +7,8 @@ using Xunit;
 namespace ShipHo.Tests
 {
     /// <summary>
-    /// Job 12: after loading, the game asks the update server (through the proxy setting, as
-    /// http_proxy does for the game) for the latest version and offers the updater when it is newer.
+    /// After loading, the game asks the update server (through the proxy setting, as http_proxy
+    /// does for the game) for the latest version and offers the updater when it is newer.
     /// </summary>
     public class UpdateCheckTests
     {
